@@ -405,7 +405,7 @@ namespace PIC32.USBUpgrade
 					    Address += 3;
 					    
 					    // A zero-length record sends no frames.
-					    while(x < dati.GetUpperBound(0))
+					    while(x < dati.Length)
 					    {
 						    iStato = StatoConnessione.WaitRxData;
 						    if ((dati.Length - x) >= BlockLen)
@@ -550,7 +550,7 @@ namespace PIC32.USBUpgrade
 						
 						Address += 3;
 						
-                        while (x < dati.GetUpperBound(0))
+                        while (x < dati.Length)
 						{
                             iStato = StatoConnessione.WaitRxData;
 							if ((dati.Length-x) < blockLen)
