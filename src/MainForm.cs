@@ -53,12 +53,13 @@ namespace PIC32.USBUpgrade
 
 		private void btnAvvia_Click(object sender, EventArgs e)
 		{
-			if (cmbPorta.Text.Trim().Length == 0)
+			String port = cmbPorta.Text.Trim();
+			if (port.Length == 0)
 			{
 				SetText("Selezionare una porta.");
 				return;
 			}
-			SerialPort.PortName = cmbPorta.Text.Trim();
+			SerialPort.PortName = port;
 			programmer.Buffer = Properties.Resources.Data;
 			programmer.ResetMessaggi = Boolean.Parse(Properties.Resources.ResetMessaggi);
 			btnAvvia.Enabled = false;
@@ -75,24 +76,16 @@ namespace PIC32.USBUpgrade
 				Invoke(new ProgEventHandler(this.programmer_OnProgramming), sender, e);
 				return;
 			}
+			String result = "";
 			switch (e.TypeResult)
 			{
-				case TYPE_RESULT.Ok:
-					AddText(Environment.NewLine + "Aggiornamento completato!");
-					break;
-				case TYPE_RESULT.PortError:
-					AddText(Environment.NewLine + "Errore: impossibile aprire la porta.");
-					break;
-				case TYPE_RESULT.TimeoutError:
-					AddText(Environment.NewLine + "Errore: la scheda non risponde.");
-					break;
-				case TYPE_RESULT.Error:
-					AddText(Environment.NewLine + "Errore: dati non validi o verifica fallita.");
-					break;
-				case TYPE_RESULT.DeviceError:
-					AddText(Environment.NewLine + "Errore del dispositivo.");
-					break;
+				case TYPE_RESULT.Ok: result = "Aggiornamento completato!"; break;
+				case TYPE_RESULT.PortError: result = "Errore: impossibile aprire la porta."; break;
+				case TYPE_RESULT.TimeoutError: result = "Errore: la scheda non risponde."; break;
+				case TYPE_RESULT.Error: result = "Errore: dati non validi o verifica fallita."; break;
+				case TYPE_RESULT.DeviceError: result = "Errore del dispositivo."; break;
 			}
+			AddText(Environment.NewLine + result);
 			SetVisible(false);
 			btnAvvia.Enabled = true;
 		}

@@ -138,10 +138,11 @@ public class MainFormTests
 			byte[] data = PIC32.USBUpgrade.Properties.Resources.Data;
 			for (int i = 0; i < 10; i++)
 				Assert.Equal(data[i], memory[i]);
-			for (int r = 10; r < data.Length; r += 6 + data[r + 3] + 256 * data[r + 4] + 65536 * data[r + 5])
+			for (int r = 10, length; r < data.Length; r += 6 + length)
 			{
 				int address = data[r] + 256 * data[r + 1] + 65536 * data[r + 2] + 3;
-				for (int i = 0; i < data[r + 3] + 256 * data[r + 4] + 65536 * data[r + 5]; i++)
+				length = data[r + 3] + 256 * data[r + 4] + 65536 * data[r + 5];
+				for (int i = 0; i < length; i++)
 					Assert.True(memory.ContainsKey(address + i) && memory[address + i] == data[r + 6 + i], "byte " + i + " of the record at " + r);
 			}
 		}
