@@ -24,7 +24,8 @@ namespace PIC32.USBUpgrade
 	    private MainForm MainForm;
 	    /// <summary>
 	    /// Shared with the timer callback. Each wait loop spins while this stays WaitRxData and
-	    /// leaves on a matching reply (StandBy) or when the timer fires (Timeout).
+	    /// leaves on a matching reply (StandBy) or when the timer fires (Timeout). A failed write sets
+	    /// Error, which also ends a loop entered before that write.
 	    /// </summary>
 	    private StatoConnessione iStato;
 		public string FileName = "";
@@ -688,7 +689,7 @@ namespace PIC32.USBUpgrade
 			}
 			catch (Exception)
 			{
-				iStato = StatoConnessione.StandBy;
+				iStato = StatoConnessione.Error;
 				return null;
 			}
 		}
@@ -699,7 +700,8 @@ namespace PIC32.USBUpgrade
 		private void timer_OnTimer(Object state)
 		{
 			timer.Change(-1, 1000);
-			iStato = StatoConnessione.Timeout;		
+			if (iStato == StatoConnessione.WaitRxData)
+				iStato = StatoConnessione.Timeout;		
 		}
 	}
 }

@@ -171,6 +171,21 @@ public class MainFormTests
 		}
 	}
 
+	[Fact]
+	public void BoardUnpluggedBeforeAStepEndsTheUpgradeWithAnError()
+	{
+		using (var board = new Board())
+		using (var window = new Window())
+		{
+			window.Click(board.Path);
+			while (!window.Texts.ToArray().Contains("Apertura porta... fatto!"))
+				Thread.Sleep(10);
+			board.Signal("TERM");
+			Assert.Equal("Errore: dati non validi o verifica fallita.", window.Result());
+			Assert.DoesNotContain(window.Texts, t => t.StartsWith(Steps[2]));
+		}
+	}
+
 	/// <summary>Starts the form's own Programmer as the button does, with a Buffer of the test's.</summary>
 	static string Program(Window window, Board board, byte[] buffer, bool resetMessaggi)
 	{
