@@ -178,7 +178,7 @@ public class MainFormTests
 		using (var window = new Window())
 		{
 			window.Click(board.Path);
-			while (!window.Texts.ToArray().Contains("Apertura porta... fatto!"))
+			while (!window.Do(() => window.Texts.Contains("Apertura porta... fatto!")))
 				Thread.Sleep(10);
 			board.Signal("TERM");
 			Assert.Equal("Errore: dati non validi o verifica fallita.", window.Result());
