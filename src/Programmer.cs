@@ -344,7 +344,7 @@ namespace PIC32.USBUpgrade
                     CMD_MSG = new byte[16];
 
                     // Header bytes fill slots 5..14; slot 15 receives the checksum from WriteComm.
-                    Array.Copy( (Array)Buffer, 0, (Array)CMD_MSG, 5, 10);
+                    Array.Copy(Buffer, 0, CMD_MSG, 5, 10);
                     
 					// Every frame is laid out as length, 24-bit address high byte first, command,
 					// payload, checksum.
@@ -384,7 +384,7 @@ namespace PIC32.USBUpgrade
 					    Thread.Sleep(1);
 					
 					    byte[] dati = new byte[Len];
-					    Array.Copy((Array)Buffer, i_msg + 6, (Array)dati, 0, dati.Length);
+					    Array.Copy(Buffer, i_msg + 6, dati, 0, dati.Length);
                         byte BlockLen = 0;
 
                         MainForm.Invoke( dSetText, string.Format("Programmazione dati in corso... {0} / {1}", NumMsg.ToString(), NumTotMsg.ToString()));
@@ -415,7 +415,7 @@ namespace PIC32.USBUpgrade
 							    blockLen = (byte)(dati.Length - x);
 						    // Copio celle
 						    c = new byte[blockLen + 6];
-                            Array.Copy((Array)dati, x, (Array)c, 5, blockLen);
+                            Array.Copy(dati, x, c, 5, blockLen);
 						    
 						    c[0] = blockLen;
 						    // trasmetto indirizzo
@@ -534,7 +534,7 @@ namespace PIC32.USBUpgrade
 						Thread.Sleep(1);
 
 						byte[] dati = new byte[Len];
-						Array.Copy((Array)Buffer, i_msg + 6, (Array)dati, 0, dati.Length);
+						Array.Copy(Buffer, i_msg + 6, dati, 0, dati.Length);
 						
 						// With several records the text shows the record count. With a single
 						// record, the block counter is shown further down instead.
@@ -566,7 +566,7 @@ namespace PIC32.USBUpgrade
 							CMD_MSG[2] = (byte)(k /256);
 							CMD_MSG[3] = (byte)(k % 256);
 							CMD_MSG[4] = 0x05; 	 // read
-							CMD_MSG[5] = (byte)blockLen;
+							CMD_MSG[5] = blockLen;
 							CMD_MSG[CMD_MSG.GetUpperBound(0)] = 0x00;
 							WriteComm(CMD_MSG);
 							
