@@ -385,11 +385,11 @@ namespace PIC32.USBUpgrade
 					
 					    byte[] dati = new byte[Len];
 					    Array.Copy(Buffer, i_msg + 6, dati, 0, dati.Length);
-                        byte BlockLen = 0;
+                        byte MaxBlockLen = 0;
 
                         MainForm.Invoke( dSetText, string.Format("Programmazione dati in corso... {0} / {1}", NumMsg.ToString(), NumTotMsg.ToString()));
 
-                        BlockLen = 16;
+                        MaxBlockLen = 16;
                         
                         byte blockLen = 0;
  					    s = 1;
@@ -398,7 +398,7 @@ namespace PIC32.USBUpgrade
 					    
                         // One progress step per two blocks, plus one. Example: 100 data bytes make
                         // 7 blocks (six of 16, one of 4), and 100/16/2+1 = 4 steps.
-                        int MaxValue = dati.Length / BlockLen / 2 + 1;
+                        int MaxValue = dati.Length / MaxBlockLen / 2 + 1;
                         MainForm.Invoke(dSetMaxValue, MaxValue);
                         MainForm.Invoke(dSetValue, 0);
 					    
@@ -409,8 +409,8 @@ namespace PIC32.USBUpgrade
 					    while(x < dati.Length)
 					    {
 						    iStato = StatoConnessione.WaitRxData;
-						    if ((dati.Length - x) >= BlockLen)
-							    blockLen = BlockLen;
+						    if ((dati.Length - x) >= MaxBlockLen)
+							    blockLen = MaxBlockLen;
 						    else
 							    blockLen = (byte)(dati.Length - x);
 						    // Copio celle
